@@ -20,7 +20,7 @@ namespace ZalnoNo.Data
 			[Option ('v', "",		"View metadata of the Provider and exit"			)]		public bool						View					= false;
 			[Option ('n', "",		"Don't check the GAC"								)]		public bool						NoGAC					= false;
          [Option ('c', "machine.config", "Specify an alternate machine.config file")] public	string					ConfigFile					= null;
-			[Option ('n', "",		"Write proposed changes to <configfile>.NEW"		)]		public bool						TestMode					= false;
+			[Option ('t', "",		"Write proposed changes to <configfile>.NEW"		)]		public bool						TestMode					= false;
 			}
 
 		static private void Usage (Options options)

@@ -134,6 +134,13 @@ namespace ZalnoNo.Data.Tests
 			Assert.Equal (0, code);
 			Assert.Equal (before, File.ReadAllText (config));
 			Assert.Contains (Entry, File.ReadAllText (config + ".NEW"));
+
+			// -t is test mode on its own; -n stays the GAC check.
+			File.Delete (config + ".NEW");
+			(code, output) = Job ("-t", "-i", "-n");
+			Assert.Equal (0, code);
+			Assert.Equal (before, File.ReadAllText (config));
+			Assert.Contains (Entry, File.ReadAllText (config + ".NEW"));
 			}
 
 		[Fact]
