@@ -167,7 +167,7 @@ namespace ZalnoNo
 				}
 
 				if(o == null)
-					o = new OptionAttribute(fi.Name, null);
+					o = new OptionAttribute() { LongOption = fi.Name };
 
 				o.Field = fi;
 
@@ -351,7 +351,7 @@ namespace ZalnoNo
 				if(oa.Arg != null)
 					i += 1 + oa.Arg.Length;
 
-				if(i > maxTagLength)
+				if(i >= maxTagLength)
 					maxTagLength = i + 1;
 
 				

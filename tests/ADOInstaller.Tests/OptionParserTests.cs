@@ -13,6 +13,7 @@ namespace ZalnoNo.Tests
 			[Option ('v', null, "")]		public bool		Verbose		= true;
 			[Option ('c', "file", "")]		public string	ConfigFile	= null;
 			[Option ("name", "")]			public string	Instance	= null;
+			public string									Extra		= null;
 			}
 
 		[Fact]
@@ -31,9 +32,11 @@ namespace ZalnoNo.Tests
 		public void LongOptionsMayBeAbbreviatedWhileUnambiguous ()
 			{
 			Options o = new Options ();
-			Assert.NotNull (OptionParser.ParseOptions (o, new[] { "+instal", "+instan", "x" }));
+			Assert.NotNull (OptionParser.ParseOptions (o, new[] { "+instal", "+instan", "x", "+Ex", "y" }));
 			Assert.True (o.Install);
 			Assert.Equal ("x", o.Instance);
+			// A field without the attribute is an option under its own name.
+			Assert.Equal ("y", o.Extra);
 			Assert.Null (OptionParser.ParseOptions (new Options (), new[] { "+insta" }));
 			}
 
