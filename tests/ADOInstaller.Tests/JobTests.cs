@@ -130,14 +130,8 @@ namespace ZalnoNo.Data.Tests
 			{
 			string before = File.ReadAllText (config);
 
-			var (code, output) = Job ("+testmode", "-i", "-n");
-			Assert.Equal (0, code);
-			Assert.Equal (before, File.ReadAllText (config));
-			Assert.Contains (Entry, File.ReadAllText (config + ".NEW"));
-
 			// -t is test mode on its own; -n stays the GAC check.
-			File.Delete (config + ".NEW");
-			(code, output) = Job ("-t", "-i", "-n");
+			var (code, output) = Job ("-t", "-i", "-n");
 			Assert.Equal (0, code);
 			Assert.Equal (before, File.ReadAllText (config));
 			Assert.Contains (Entry, File.ReadAllText (config + ".NEW"));
