@@ -101,7 +101,6 @@ namespace ZalnoNo.Data
 				{
 				if (oldprovider != null)
 					{
-					XmlAttribute nameattr         = oldprovider.Attributes ["name"]       ;
 					XmlAttribute invariantattr    = oldprovider.Attributes ["invariant"]  ;
 					XmlAttribute descriptionattr  = oldprovider.Attributes ["description"];
 					XmlAttribute typeattr         = oldprovider.Attributes ["type"]       ;
