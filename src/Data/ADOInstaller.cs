@@ -90,8 +90,8 @@ namespace ZalnoNo.Data
 					{
 					// The whitespace node after the entry goes too, so removal leaves no empty
 					// line behind.
-					XmlNode node2 = oldprovider . NextSibling ;
-					if (node2 != null && node2.Name == "#whitespace") providersnode . RemoveChild (node2);
+					XmlNode nextnode = oldprovider . NextSibling ;
+					if (nextnode != null && nextnode.Name == "#whitespace") providersnode . RemoveChild (nextnode);
 					providersnode . RemoveChild (oldprovider);
 					changed = true;
 					Console.WriteLine ("Removed existing provider from {0}", cfg.FilePath);
