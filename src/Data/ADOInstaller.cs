@@ -202,36 +202,36 @@ namespace ZalnoNo.Data
 				prodkey . SetValue ("InvariantName"  , ProviderInvariant);
 				prodkey . SetValue ("CodeBase", CodeBase);
 
-				RegistryKey dataX = prodkey.CreateSubKey ("SupportedObjects");
+				RegistryKey supportedObjects = prodkey.CreateSubKey ("SupportedObjects");
 
-				WireDDEX (dataX, "DataConnectionProperties"  , "OplDataConnectionProperties"  );
-				WireDDEX (dataX, "DataConnectionSupport"     , null );
-				WireDDEX (dataX, "DataConnectionUIControl"   , "OplDataConnectionUIControl"   );
-				WireDDEX (dataX, "DataObjectIdentifierResolver", "OplDataObjectIdentifierResolver"   );
-				WireDDEX (dataX, "DataSourceInformation"     , "OplDataSourceInformation"  );
+				WireDDEX (supportedObjects, "DataConnectionProperties"  , "OplDataConnectionProperties"  );
+				WireDDEX (supportedObjects, "DataConnectionSupport"     , null );
+				WireDDEX (supportedObjects, "DataConnectionUIControl"   , "OplDataConnectionUIControl"   );
+				WireDDEX (supportedObjects, "DataObjectIdentifierResolver", "OplDataObjectIdentifierResolver"   );
+				WireDDEX (supportedObjects, "DataSourceInformation"     , "OplDataSourceInformation"  );
 
 				// GenericClient and Odbc get their own object and view support types. Every other
 				// invariant name uses the shared ones.
 				if (ProviderInvariant == "ZalnoNo.Data.GenericClient")
 					{
-					WireDDEX (dataX, "DataObjectSupport"         , "OplGenericDataObjectSupport" );
-					WireDDEX (dataX, "DataViewSupport"           , "OplGenericDataViewSupport"   );
+					WireDDEX (supportedObjects, "DataObjectSupport"         , "OplGenericDataObjectSupport" );
+					WireDDEX (supportedObjects, "DataViewSupport"           , "OplGenericDataViewSupport"   );
 					}
 				else
 					{
 					if (ProviderInvariant == "ZalnoNo.Data.Odbc")
 						{
-						WireDDEX (dataX, "DataObjectSupport"         , "OplOdbcDataObjectSupport" );
-						WireDDEX (dataX, "DataViewSupport"           , "OplOdbcDataViewSupport"   );
+						WireDDEX (supportedObjects, "DataObjectSupport"         , "OplOdbcDataObjectSupport" );
+						WireDDEX (supportedObjects, "DataViewSupport"           , "OplOdbcDataViewSupport"   );
 						}
 					else
 						{
-						WireDDEX (dataX, "DataObjectSupport"         , "OplDataObjectSupport"        );
-						WireDDEX (dataX, "DataViewSupport"           , "OplDataViewSupport"          );
+						WireDDEX (supportedObjects, "DataObjectSupport"         , "OplDataObjectSupport"        );
+						WireDDEX (supportedObjects, "DataViewSupport"           , "OplDataViewSupport"          );
 						}
 					}
 
-				dataX . Close ();
+				supportedObjects . Close ();
 
 				prodkey . Close ();
 				Console.WriteLine ("Added DataProviders\\{0}", guid);
