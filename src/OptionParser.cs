@@ -207,7 +207,7 @@ namespace ZalnoNo
 			}
 			else if(fi.FieldType == typeof(long))
 			{
-				val = newValue!=null?long.Parse(newValue):(long) 0;
+				val = newValue!=null?long.Parse(newValue):0;
 			}
 			else if(fi.FieldType == typeof(bool))
 			{
